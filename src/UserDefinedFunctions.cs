@@ -37,7 +37,7 @@ public class UserDefinedFunctions
     public static SqlBytes clr_DecimalToDouble(SqlDecimal Value)
     {
         if (!Value.IsNull) return new SqlBytes(BitConverter.GetBytes(Value.ToDouble()));
-        else return new SqlBytes(BitConverter.GetBytes(0));
+        else return new SqlBytes(BitConverter.GetBytes(0d));
     }
 
     [Microsoft.SqlServer.Server.SqlFunction]
@@ -64,7 +64,7 @@ public class UserDefinedFunctions
     public static SqlBytes clr_FloatToDouble(SqlDouble Value)
     {
         if (!Value.IsNull) return new SqlBytes(BitConverter.GetBytes(Value.Value));
-        else return new SqlBytes(BitConverter.GetBytes(0));
+        else return new SqlBytes(BitConverter.GetBytes(0d));
     }
 
     [Microsoft.SqlServer.Server.SqlFunction]
@@ -244,8 +244,8 @@ public class UserDefinedFunctions
                 retVal = s;
                 break;
             case 1:
-                // Gives one character fewer than the input, all spaces; empty input stays empty.
-                retVal = new string(' ', Math.Max(len - 1, 0));
+                // Gives as many spaces as the input has characters; empty input stays empty.
+                retVal = new string(' ', len);
                 break;
             case 2:
                 // The local part must have at least two characters, so taking its first two below

@@ -24,6 +24,11 @@ public class UserDefinedFunctionsTests
         SqlBytes fromFloat = UserDefinedFunctions.clr_FloatToDouble(new SqlDouble(-0.25));
         Assert.Equal(BitConverter.GetBytes(-0.25d), fromFloat.Value);
         Assert.Equal(-0.25, UserDefinedFunctions.clr_DoubleToFloat(fromFloat).Value);
+
+        SqlBytes nullFloat = UserDefinedFunctions.clr_FloatToDouble(SqlDouble.Null);
+        Assert.Equal(0d, UserDefinedFunctions.clr_DoubleToFloat(nullFloat).Value);
+        SqlBytes nullDecimal = UserDefinedFunctions.clr_DecimalToDouble(SqlDecimal.Null);
+        Assert.Equal(0m, UserDefinedFunctions.clr_DoubleToDecimal(nullDecimal).Value);
     }
 
     [Fact]
@@ -48,6 +53,7 @@ public class UserDefinedFunctionsTests
         Assert.True(UserDefinedFunctions.clr_MaskBooleanT(false, 1).Value);
         Assert.False(UserDefinedFunctions.clr_MaskBooleanT(true, 2).Value);
         Assert.Equal(new DateTime(1900, 1, 1), UserDefinedFunctions.clr_MaskDateT(new DateTime(2020, 5, 6), 1).Value);
+        Assert.Equal("      ", UserDefinedFunctions.clr_MaskStringT("abcdef", 1).Value);
         Assert.Equal("a****", UserDefinedFunctions.clr_MaskStringT("abcde", 3).Value);
         Assert.Equal("ab***", UserDefinedFunctions.clr_MaskStringT("abcde", 4).Value);
     }
