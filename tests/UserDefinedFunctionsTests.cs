@@ -100,7 +100,7 @@ public class UserDefinedFunctionsTests
     [Fact]
     public void RecordNumberLayout()
     {
-        // Seconds past 86399 are cut to 17 bits; the id's bytes 0 and 4 to 15 play no part.
+        // The last second of a day, 86399, fits the 17-bit field; the id's bytes 0 and 4 to 15 play no part.
         SqlGuid id = new SqlGuid(new byte[] { 9, 0xAB, 0xCD, 0xEF, 9, 9, 9, 9, 9, 9, 9, 9, 9, 9, 9, 9 });
         SqlInt64 recNo = UserDefinedFunctions.clr_CalculateRecNo(id, new SqlDateTime(40000, 300 * 86399));
         Assert.Equal((40000L << 41) | (86399L << 24) | 0xABCDEF, recNo.Value);
