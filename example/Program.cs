@@ -28,6 +28,8 @@ public static class Program
     {
         if (arg == "NULL")
         {
+            PropertyInfo nullProperty = type.GetProperty("Null", BindingFlags.Public | BindingFlags.Static);
+            if (nullProperty != null) return nullProperty.GetValue(null);
             FieldInfo nullField = type.GetField("Null", BindingFlags.Public | BindingFlags.Static);
             return nullField == null ? null : nullField.GetValue(null);
         }

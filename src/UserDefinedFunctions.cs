@@ -44,7 +44,7 @@ public class UserDefinedFunctions
     [return: SqlFacet(IsFixedLength = false)]
     public static SqlDecimal clr_DoubleToDecimal(SqlBytes Value)
     {
-        if (Value != null)
+        if (Value != null && !Value.IsNull)
         {
             // Reads eight bytes from offset 0, so the input must hold at least eight bytes.
             SqlDouble dbl = (SqlDouble)BitConverter.ToDouble(Value.Buffer, 0);
@@ -70,7 +70,7 @@ public class UserDefinedFunctions
     [Microsoft.SqlServer.Server.SqlFunction]
     public static SqlDouble clr_DoubleToFloat(SqlBytes Value)
     {
-        if (Value != null) return (SqlDouble)BitConverter.ToDouble(Value.Buffer, 0);
+        if (Value != null && !Value.IsNull) return (SqlDouble)BitConverter.ToDouble(Value.Buffer, 0);
         else return (SqlDouble)0.0;
     }
     #endregion
@@ -258,7 +258,7 @@ public class UserDefinedFunctions
                     string[] domainParts = s.Substring(atIndex + 1).Split('.');
                     for (int i = 0; i < domainParts.Length; i++)
                     {
-                        domainParts[i] = domainParts[i][0].ToString() + new string('*', domainParts[i].Length - 1);
+                        if (domainParts[i].Length > 0) domainParts[i] = domainParts[i][0].ToString() + new string('*', domainParts[i].Length - 1);
                     }
                     retVal = name + "@" + string.Join(".", domainParts);
                 }

@@ -78,6 +78,8 @@ public class UserDefinedFunctionsTests
         Assert.Empty(UserDefinedFunctions.clr_UnicodetoUTF8(null).Value);
         Assert.Equal(0m, UserDefinedFunctions.clr_DoubleToDecimal(null).Value);
         Assert.Equal(0d, UserDefinedFunctions.clr_DoubleToFloat(null).Value);
+        Assert.Equal(0m, UserDefinedFunctions.clr_DoubleToDecimal(SqlBytes.Null).Value);
+        Assert.Equal(0d, UserDefinedFunctions.clr_DoubleToFloat(SqlBytes.Null).Value);
         Assert.Equal(0L, UserDefinedFunctions.clr_CalculateRecNo(SqlGuid.Null, new SqlDateTime(1, 0)).Value);
         Assert.True(UserDefinedFunctions.clr_RegExMatch(SqlString.Null, "a").IsNull);
         Assert.True(UserDefinedFunctions.clr_RegExMatch("a", SqlString.Null).IsNull);
