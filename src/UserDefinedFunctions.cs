@@ -88,7 +88,7 @@ public class UserDefinedFunctions
 
             // TimeTicks counts 1/300-second units since midnight, so this gives whole seconds, at
             // most 86399, which fits the 17-bit field below.
-            int TimeInTicks = DtToUse.TimeTicks / 300;
+            int TimeInSeconds = DtToUse.TimeTicks / 300;
             int DayInTicks = DtToUse.DayTicks;
             byte[] RecIDBytes = RecID.ToByteArray();
             // Only bytes 1 to 3 of the id are used, so two ids sharing those bytes and created in
@@ -99,7 +99,7 @@ public class UserDefinedFunctions
             // Result layout: days since 1900-01-01 in the top bits, then 17 bits of seconds, then
             // 24 bits from the id. Day 1 at 00:00:10 (TimeTicks 3000) with id bytes 1..3 =
             // 0x01,0x02,0x03 gives (1 << 41) | (10 << 24) | 0x010203.
-            bRet = (bRet << 17) | ((Int64)TimeInTicks & 131071);
+            bRet = (bRet << 17) | ((Int64)TimeInSeconds & 131071);
             bRet = (bRet << 24) | ((Int64)GuidPart & 16777215);
 
             return (SqlInt64)bRet;
