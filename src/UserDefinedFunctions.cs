@@ -17,7 +17,7 @@ public class UserDefinedFunctions
         if (utf8Bytes != null)
         {
             byte[] buffer = Encoding.Convert(Encoding.UTF8, Encoding.Unicode, utf8Bytes);
-            return (SqlString)UnicodeEncoding.Unicode.GetString(buffer);
+            return (SqlString)Encoding.Unicode.GetString(buffer);
         }
         else return (SqlString)string.Empty;
     }
@@ -48,15 +48,13 @@ public class UserDefinedFunctions
         {
             // Reads eight bytes from offset 0, so the input must hold at least eight bytes.
             SqlDouble dbl = (SqlDouble)BitConverter.ToDouble(Value.Buffer, 0);
-            SqlDecimal dec = dbl.ToSqlDecimal();
-            return dec;
+            return dbl.ToSqlDecimal();
         }
         else
         {
             // NULL input yields decimal 0 rather than SQL NULL.
             SqlDouble dbl = (SqlDouble)0.0;
-            SqlDecimal dec = dbl.ToSqlDecimal();
-            return dec;
+            return dbl.ToSqlDecimal();
         }
     }
 
@@ -133,9 +131,7 @@ public class UserDefinedFunctions
             && position.Value <= paramString.Value.Length)
         {
             // The selected character must be a digit, otherwise parsing throws.
-            short retVal = short.Parse(paramString.Value.Substring(position.Value - 1, 1));
-
-            return new SqlInt16(retVal);
+            return new SqlInt16(short.Parse(paramString.Value.Substring(position.Value - 1, 1)));
         }
         return (SqlInt16)0;
     }
