@@ -4,7 +4,7 @@ using Xunit;
 
 public class UserDefinedFunctionsTests
 {
-    #region Jobs
+    #region Functions
 
     [Fact]
     public void Utf8RoundTrip()
@@ -69,7 +69,7 @@ public class UserDefinedFunctionsTests
 
     #endregion
 
-    #region Rules
+    #region Edge cases
 
     [Fact]
     public void NullInputs()
